@@ -94,9 +94,10 @@ namespace Ixvera.Proglibs.Ipc2.Tests
 			Assert.False(ch.IsConnected);
 			Assert.Throws<IOException>(() => proxy.Reverse("x"));
 
-			TextProxy held = new TextConnector().Connect("ipc2test.registries");
+			var client = new TextConnector();
+			TextProxy held = client.Connect("ipc2test.registries");
 			Assert.Equal("ba", held.Reverse("ab"));
-			new TextConnector().Disconnect(held);
+			client.Disconnect(held);
 			Assert.False(held.ConnectionHandler.IsConnected);
 			Assert.Throws<IOException>(() => held.Reverse("x"));
 			server.StopServing();
