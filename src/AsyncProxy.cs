@@ -32,12 +32,17 @@ namespace Ixvera.Proglibs.Ipc2
 		{
 			future.ContinueWith((task) =>
 			{
-				// task.Result rethrows if the task faulted, so then nothing is sent and the proxy
-				// stays registered.
-				var stream = marshaller(StubId, task.Result);
-				ConnectionHandler.Send(stream, true);
-
-				ReleaseReferences();
+				try
+				{
+					// task.Result rethrows if the task faulted; the reply has no form for a fault,
+					// so then nothing is sent, but the proxy is dropped all the same.
+					var stream = marshaller(StubId, task.Result);
+					ConnectionHandler.Send(stream, true);
+				}
+				finally
+				{
+					ReleaseReferences();
+				}
 			});
 		}
 

@@ -117,13 +117,17 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				Handle = Ipc.ixvera_ipc2_connection_create();
 				// The GCHandle lets native callbacks find this object again; Disconnected frees
-				// it.
-				Ipc.ixvera_ipc2_connection_connect(
+				// it, or this when nothing listens, since then no callback comes and sends fail.
+				var custom = System.Runtime.InteropServices.GCHandle.Alloc(this);
+				if(Ipc.ixvera_ipc2_connection_connect(
 					Handle,
 					connectionString,
 					"",
 					Ipc.MarshalToPointer(mDataCallBacks),
-					(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(this));
+					(IntPtr)custom) != 0)
+				{
+					custom.Free();
+				}
 			}
 
 			internal DataConnectionImpl(IntPtr handle)
@@ -279,12 +283,17 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				Listener = listener;
 				Handle = Ipc.ixvera_ipc2_connection_create();
-				Ipc.ixvera_ipc2_connection_listen(
+				var custom = System.Runtime.InteropServices.GCHandle.Alloc(this);
+				if(Ipc.ixvera_ipc2_connection_listen(
 					Handle,
 					connectionString,
 					allowRemote ? 1 : 0,
 					Ipc.MarshalToPointer(mCallBacks),
-					(IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(this));
+					(IntPtr)custom) != 0)
+				{
+					custom.Free();
+					Dus.Dus.Assert(false, "Can not serve interface: " + connectionString);
+				}
 			}
 
 			public void Disconnect()

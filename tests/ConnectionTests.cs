@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixvera.Proglibs.Ipc2.Example;
@@ -20,6 +21,7 @@ namespace Ixvera.Proglibs.Ipc2.Tests
 		{
 			var server = new TextConnector();
 			server.Serve("ipc2test.serve");
+			Assert.ThrowsAny<Exception>(() => new TextConnector().Serve("ipc2test.serve"));
 			TextProxy first = new TextConnector().Connect("ipc2test.serve");
 			Assert.Equal("olleh", first.Reverse("hello"));
 			Assert.Equal("dlröw", first.Reverse("wörld"));
@@ -28,6 +30,12 @@ namespace Ixvera.Proglibs.Ipc2.Tests
 
 			server.StopServing();
 			Assert.Throws<IOException>(() => new TextConnector().Connect("ipc2test.serve").Reverse("x"));
+			// A failed connect keeps nothing alive once its caller drops it.
+			WeakReference failed = ConnectToNobody();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			GC.Collect();
+			Assert.False(failed.IsAlive);
 			Assert.Equal("yz", first.Reverse("zy"));
 			first.ReleaseReferences();
 			second.ReleaseReferences();
@@ -42,6 +50,13 @@ namespace Ixvera.Proglibs.Ipc2.Tests
 			Assert.Equal(new[] { 5, 6 }, await Task.WhenAll(proxy.Count("hello"), proxy.Count("wörld!")));
 			Assert.True(SpinWait.SpinUntil(() => !HasStub(proxy.ConnectionHandler, 0) && !HasStub(proxy.ConnectionHandler, 1), 5000));
 			proxy.ReleaseReferences();
+
+			// A faulted task sends nothing but still drops its proxy, here a client's last one.
+			ConnectionHandler ch = new TextConnector().Connect("ipc2test.async").ConnectionHandler;
+			var faulted = (AsyncProxy)ch.GetOrCreateProxy(7, (id, handler) => new AsyncProxy(id, handler));
+			ch.RemoveProxy(0);
+			faulted.SetFuture(Task.FromException<int>(new InvalidOperationException()), (id, count) => ch.Allocate(0));
+			Assert.True(SpinWait.SpinUntil(() => !ch.IsConnected, 5000));
 			server.StopServing();
 		}
 
@@ -110,6 +125,15 @@ namespace Ixvera.Proglibs.Ipc2.Tests
 			Assert.Equal(1, ch.GetModuleId("Text"));
 			Assert.Equal(2, ch.GetModuleId("Extra"));
 			Assert.ThrowsAny<Exception>(() => ch.GetModuleId("Missing"));
+		}
+
+		/// <summary>
+		/// A connection to a name that nothing serves, held only weakly once this returns.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static WeakReference ConnectToNobody()
+		{
+			return new WeakReference(Ipc.CreateDataConnection("ipc2test.nobody"));
 		}
 
 		private static bool HasStub(ConnectionHandler ch, int id)
