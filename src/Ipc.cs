@@ -117,7 +117,7 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				Handle = Ipc.ixvera_ipc2_connection_create();
 				// The GCHandle lets native callbacks find this object again; Disconnected frees
-				// it, or this when nothing listens, since then no callback comes and sends fail.
+				// it. When nothing listens no callback ever comes, so it is freed here and sends fail.
 				var custom = System.Runtime.InteropServices.GCHandle.Alloc(this);
 				if(Ipc.ixvera_ipc2_connection_connect(
 					Handle,
