@@ -370,14 +370,13 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				lock(this)
 				{
-					// Despite the names, these flags are true when the collections are empty.
-					bool anyProxies = mProxies.Count == 0;
-					bool anyStubs = false;
+					bool noProxies = mProxies.Count == 0;
+					bool noStubs = false;
 					lock(mStubsById)
 					{
-						anyStubs = mStubsById.Count == 0;
+						noStubs = mStubsById.Count == 0;
 						// Clearing mIsConnected under the locks lets only one caller disconnect.
-						if(anyProxies && anyStubs && mIsConnected)
+						if(noProxies && noStubs && mIsConnected)
 						{
 							disc = true;
 							mIsConnected = false;
