@@ -105,7 +105,7 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				// Unlogged calls keep only their first 9 bytes (stub id, module id, method id);
 				// unlogged replies keep none.
-				size = (int)mt == (int)MessageType.Call ? 9 : 0;
+				size = mt == MessageType.Call ? 9 : 0;
 			}
 
 			using(MemoryStream ms = new MemoryStream(32 + size))

@@ -11,7 +11,7 @@ namespace Ixvera.Proglibs.Ipc2
 		public static int SizeOf(string value)
 		{
 			// Counts UTF-8 bytes, not chars: "é" is 2 bytes, so SizeOf("é") is 6.
-			return 4 + (int)UTF8Encoding.UTF8.GetByteCount(value);
+			return 4 + UTF8Encoding.UTF8.GetByteCount(value);
 		}
 		public static void Encode(BinaryWriter toSend, string value, ConnectionHandler ch)
 		{
