@@ -311,7 +311,7 @@ namespace Ixvera.Proglibs.Ipc2
 		}
 
 		// proxies
-		Dictionary<int, System.WeakReference> mProxies = new Dictionary<int, WeakReference>();
+		Dictionary<int, WeakReference> mProxies = new Dictionary<int, WeakReference>();
 		/// <summary>
 		/// Proxies are held weakly; a collected proxy is rebuilt in the same slot under the same
 		/// id.

@@ -118,7 +118,7 @@ namespace Ixvera.Proglibs.Ipc2
 				Handle = Ipc.ixvera_ipc2_connection_create();
 				// The GCHandle lets native callbacks find this object again; Disconnected frees
 				// it. When nothing listens no callback ever comes, so it is freed here and sends fail.
-				var custom = System.Runtime.InteropServices.GCHandle.Alloc(this);
+				var custom = GCHandle.Alloc(this);
 				if(Ipc.ixvera_ipc2_connection_connect(
 					Handle,
 					connectionString,
@@ -283,7 +283,7 @@ namespace Ixvera.Proglibs.Ipc2
 			{
 				Listener = listener;
 				Handle = Ipc.ixvera_ipc2_connection_create();
-				var custom = System.Runtime.InteropServices.GCHandle.Alloc(this);
+				var custom = GCHandle.Alloc(this);
 				if(Ipc.ixvera_ipc2_connection_listen(
 					Handle,
 					connectionString,
@@ -339,7 +339,7 @@ namespace Ixvera.Proglibs.Ipc2
 				// Hands the data callbacks and a new GCHandle back to native code for this
 				// connection.
 				callbacks = connection.DataCallBacks;
-				dataCustom = (IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(connection);
+				dataCustom = (IntPtr)GCHandle.Alloc(connection);
 			}
 			catch (Exception ex)
 			{
